@@ -66,6 +66,7 @@ namespace IISautomat
             reader.XmlResolver = null;
             xmlDoc = new XmlDocument();
             xmlDoc.Load(reader);
+            reader.Close();
 
             // Site
             xnList = xmlDoc.GetElementsByTagName("Site");
@@ -81,7 +82,6 @@ namespace IISautomat
             // configuration only here, once. An exception in any site leaves nothing written, and
             // so does a missing template file.
             _serverManager.CommitChanges();
-            reader.Close();
         }
 
         private static void CreateSite(XmlNode siteNode)
@@ -116,7 +116,6 @@ namespace IISautomat
             // Create site
             Site site = _serverManager.Sites.Add(name, path, port);
             // Create binding information
-            site.ApplicationDefaults.ApplicationPoolName = name;
             Binding b = site.Bindings.CreateElement();
             b.Protocol = "http";
             // The site name becomes the host header, so "*:80:feature4site" answers on port 80 on
@@ -149,8 +148,8 @@ namespace IISautomat
 
                 // Creates app pool
                 XmlNode n = siteNode.SelectSingleNode("./ApplicationPool");
-                // The ApplicationPool element is optional. Without it, the pool named after the
-                // site is used.
+                // The ApplicationPool element is optional. Without it, the site and its applications
+                // use the server's default pool.
                 if (n != null)
                 {
                     pool = CreateApplicationPool(n, site);
@@ -194,8 +193,8 @@ namespace IISautomat
         {
             var name = app.Attributes["name"].Value;
             var framework = app.Attributes["framework"].Value;
-            var identityUserName = app.Attributes["IdentityUserName"].Value;
-            var identityPassword = app.Attributes["IdentityPassword"].Value;
+            var identityUserName = app.Attributes["IdentityUserName"]?.Value;
+            var identityPassword = app.Attributes["IdentityPassword"]?.Value;
 
             if (string.IsNullOrEmpty(name)) return null;
             // This replaces even when the prefix is empty, so an empty prefix removes the token
@@ -233,7 +232,8 @@ namespace IISautomat
                 }
             }
 
-            // Assign pool to site
+            // Assign pool to site and, as their default, to its applications
+            site.ApplicationDefaults.ApplicationPoolName = name;
             site.Applications[0].ApplicationPoolName = name;
             _userMsg.AppendLine(string.Format(" > Application pool added: {0}", name));
             return appPool;

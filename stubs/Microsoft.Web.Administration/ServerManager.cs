@@ -1,6 +1,7 @@
 // Stand-in for IIS's configuration API (Microsoft.Web.Administration), which is not on these
 // machines. It keeps the configuration in applicationHost.config in the working directory, in
 // IIS's own layout, and holds only the members that IISautomat calls.
+using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -63,9 +64,11 @@ namespace Microsoft.Web.Administration
         internal SiteCollection(XElement element) : base(element) { }
 
         // A new site has a root application "/" on physicalPath and one http binding on the port
-        // with no host name.
+        // with no host name. A site name is used once.
         public Site Add(string name, string physicalPath, int port)
         {
+            if (Element.Elements("site").Any(e => (string)e.Attribute("name") == name))
+                throw new InvalidOperationException(string.Format("A site named '{0}' already exists.", name));
             var site = new XElement("site", new XAttribute("name", name));
             Element.Add(site);
             new ApplicationCollection(site).Add("/", physicalPath);

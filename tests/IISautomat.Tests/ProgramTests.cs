@@ -56,7 +56,7 @@ namespace IISautomat.Tests
   <ApplicationPool name='[sitePrefix]pool' framework='' IdentityUserName='deploy' IdentityPassword='secret' />
 </Site>
 <Site name='[sitePrefix]admin' path='sites/[sitePrefix]admin' port='8080'>
-  <ApplicationPool name='[sitePrefix]adminpool' framework='v4.0' IdentityUserName='deploy' IdentityPassword='' />
+  <ApplicationPool name='[sitePrefix]adminpool' framework='v4.0' IdentityUserName='deploy' />
 </Site>", "feature4");
 
             Assert.Contains("Site created: feature4site", output);
@@ -67,7 +67,7 @@ namespace IISautomat.Tests
             Assert.Equal("true", Eval($"string({site}/@serverAutoStart)"));
             Assert.Equal(1.0, Eval($"count({site}/bindings/binding)"));
             Assert.Equal("http *:80:feature4site", Eval($"concat({site}/bindings/binding/@protocol,' ',{site}/bindings/binding/@bindingInformation)"));
-            Assert.Equal("feature4site", Eval($"string({site}/applicationDefaults/@applicationPool)"));
+            Assert.Equal("feature4pool", Eval($"string({site}/applicationDefaults/@applicationPool)"));
             Assert.Equal("sites/feature4site", Eval($"string({site}/application[@path='/']/virtualDirectory[@path='/']/@physicalPath)"));
             Assert.Equal("sites/feature4media", Eval($"string({site}/application[@path='/']/virtualDirectory[@path='/media']/@physicalPath)"));
             Assert.Equal("sites/feature4api", Eval($"string({site}/application[@path='/api']/virtualDirectory[@path='/']/@physicalPath)"));
@@ -87,12 +87,13 @@ namespace IISautomat.Tests
                 + "<ApplicationPool name='pool[sitePrefix]' framework='' IdentityUserName='deploy' IdentityPassword='secret' /></Site>";
             Run(sites, "feature4");
             string output = Run(sites, "");
+            Assert.Contains("'feature4site' already exists", Run(sites, "feature4"));
 
             Assert.Contains("Site created: [sitePrefix]site", output);
             Assert.Equal("poolfeature4", Eval("string(//site[@name='feature4site']/application/@applicationPool)"));
             Assert.Equal("pool", Eval("string(//site[@name='[sitePrefix]site']/application/@applicationPool)"));
             Assert.Equal("|v4.0|NetworkService||", Pool("pool"));
-            Assert.Equal(2.0, Eval("count(//applicationPools/add)"));
+            Assert.Equal("2 2", Eval("concat(count(//site),' ',count(//applicationPools/add))"));
         }
 
         [Fact]
@@ -107,7 +108,7 @@ namespace IISautomat.Tests
             Assert.Contains("Path not exist: sites/lostsite", output);
             Assert.DoesNotContain("Site created: lostsite", output);
             Assert.Contains("template wrong!", output);
-            Assert.Equal("1 goodsite", Eval("concat(count(//site),' ',//site/@name)"));
+            Assert.Equal("1 goodsite 0", Eval("concat(count(//site),' ',//site/@name,' ',count(//@applicationPool))"));
 
             File.Delete(ConfigPath);
             output = Run(good + "<Site name='badsite' path='sites/goodsite' port='eighty' />", "");
