@@ -126,13 +126,12 @@ namespace Microsoft.Web.Administration
         public Application this[int index] => new Application(Element.Elements("application").ElementAt(index));
 
         // A new application has a root virtual directory "/" on physicalPath.
-        public Application Add(string path, string physicalPath)
+        public void Add(string path, string physicalPath)
         {
             var application = new XElement("application", new XAttribute("path", path));
             XElement last = Element.Elements("application").LastOrDefault();
             if (last == null) Element.Add(application); else last.AddAfterSelf(application);
             new VirtualDirectoryCollection(application).Add("/", physicalPath);
-            return new Application(application);
         }
     }
 
