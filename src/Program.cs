@@ -52,8 +52,7 @@ namespace IISautomat
             XmlDocument xmlDoc;
             XmlNodeList xnList;
 
-            bool fileExist = File.Exists(_templateFile);
-            if (!fileExist)
+            if (!File.Exists(_templateFile))
             {
                 Console.WriteLine("\nNo template file: {0}", _templateFile);
                 return;
@@ -106,8 +105,7 @@ namespace IISautomat
 
             // A site whose folder is missing is skipped. It appears on the console but not in the
             // final report.
-            bool pathExists = Directory.Exists(path);
-            if (!pathExists)
+            if (!Directory.Exists(path))
             {
                 Console.WriteLine("Path not exist: {0}", path);
                 return;
@@ -131,7 +129,6 @@ namespace IISautomat
             // Create applications
             if (siteNode.HasChildNodes)
             {
-                ApplicationPool pool = null;
                 // Get all siteApplications and add them to the site.
                 XmlNodeList nl = siteNode.SelectNodes("./Application");
                 foreach (XmlNode app in nl)
@@ -152,7 +149,7 @@ namespace IISautomat
                 // use the server's default pool.
                 if (n != null)
                 {
-                    pool = CreateApplicationPool(n, site);
+                    CreateApplicationPool(n, site);
                 }
             }
         }
