@@ -138,9 +138,9 @@ namespace IISautomat
 
                 // Creates virtual directory
                 nl = siteNode.SelectNodes("./VirtualDirectory");
-                foreach (XmlNode app in nl)
+                foreach (XmlNode virtualDirectory in nl)
                 {
-                    CreateVirtualDirectory(app, site);
+                    CreateVirtualDirectory(virtualDirectory, site);
                 }
 
                 // Creates app pool
@@ -169,10 +169,10 @@ namespace IISautomat
             _userMsg.AppendLine(string.Format(" > Application created: {0}", alias));
         }
 
-        private static void CreateVirtualDirectory(XmlNode app, Site site)
+        private static void CreateVirtualDirectory(XmlNode virtualDirectory, Site site)
         {
-            var alias = app.Attributes["alias"].Value;
-            var path = app.Attributes["path"].Value;
+            var alias = virtualDirectory.Attributes["alias"].Value;
+            var path = virtualDirectory.Attributes["path"].Value;
 
             if (!string.IsNullOrEmpty(_sitePrefixValue))
             {
@@ -186,12 +186,12 @@ namespace IISautomat
             _userMsg.AppendLine(string.Format(" > Virtual directory created: {0}", alias));
         }
 
-        private static ApplicationPool CreateApplicationPool(XmlNode app, Site site)
+        private static ApplicationPool CreateApplicationPool(XmlNode poolNode, Site site)
         {
-            var name = app.Attributes["name"].Value;
-            var framework = app.Attributes["framework"].Value;
-            var identityUserName = app.Attributes["IdentityUserName"]?.Value;
-            var identityPassword = app.Attributes["IdentityPassword"]?.Value;
+            var name = poolNode.Attributes["name"].Value;
+            var framework = poolNode.Attributes["framework"].Value;
+            var identityUserName = poolNode.Attributes["IdentityUserName"]?.Value;
+            var identityPassword = poolNode.Attributes["IdentityPassword"]?.Value;
 
             if (string.IsNullOrEmpty(name)) return null;
             // This replaces even when the prefix is empty, so an empty prefix removes the token
